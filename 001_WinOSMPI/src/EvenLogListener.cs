@@ -73,7 +73,7 @@ namespace WinOSMPI
                         // their own before remaining ones are killed.
                         Thread.Sleep(5000);
 
-                        Process[] processes = Process.GetProcessesByName(ell.ELL);
+                        Process[] processes = Instances.byName(ell.ELL);
                         if (processes != null && processes.Length > 0)
                         {
                             foreach (Process process in processes)
@@ -117,7 +117,7 @@ namespace WinOSMPI
                     {
                         if (args[i].Equals("-check", StringComparison.CurrentCultureIgnoreCase))
                         {
-                            Process[] processes = Process.GetProcessesByName(Process.GetCurrentProcess().ProcessName);
+                            Process[] processes = Instances.byName(Process.GetCurrentProcess().ProcessName);
                             int me = Process.GetCurrentProcess().Id;
 
                             foreach (Process process in processes)
@@ -404,7 +404,7 @@ namespace WinOSMPI
                         String severity = "normal";
 
                         // EventType 1 error→critical, 2 warning→minor, 3 information→normal, 4
-                        // audit failure→major, 5 audit success→normal; other values keep normal
+                        // audit success→normal, 5 audit failure→major; other values keep normal
                         // and are never skipped.
                         if (typeObj == "3")
                         {
@@ -424,13 +424,13 @@ namespace WinOSMPI
                                 skip = true;
                             severity = "minor";
                         }
-                        else if (typeObj == "4")
+                        else if (typeObj == "5")
                         {
                             if (stopAuditFailure)
                                skip = true;
                             severity = "major";
                         }
-                        else if (typeObj == "5")
+                        else if (typeObj == "4")
                         {
                             if (stopAuditSuccess)
                                skip = true;
