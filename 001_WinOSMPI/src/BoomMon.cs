@@ -94,8 +94,20 @@ namespace WinOSMPI
             try
             {
                 // No trailing newline is written for the single form.
-                String message = "N" + getString(monitor, value, obj, opts);
+                send("N" + getString(monitor, value, obj, opts));
+            }
+            catch (Exception ex)
+            {
+            }
+        }
 
+        /// <summary>
+        /// Sends one message as it is and waits for the agent to close; every failure is swallowed.
+        /// </summary>
+        public static void  send(String message)
+        {
+            try
+            {
                 TcpClient client = new TcpClient ("localhost", Port.BOOM_AGENT_PORT);
                 LingerOption lingerOption = new LingerOption (true, 0);
                 client.LingerState = lingerOption;

@@ -4,6 +4,7 @@ using System.IO;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
+using WinOSMPI;
 
 namespace WinOSPerf {
     internal sealed class WinOSPerf {
@@ -63,7 +64,7 @@ namespace WinOSPerf {
                     return;
                 } else if (args[0].Equals("-stopAll", System.StringComparison.CurrentCultureIgnoreCase)) {
                     // Kill ALL running instances
-                    Process[] lsp = Process.GetProcessesByName(Process.GetCurrentProcess().ProcessName);
+                    Process[] lsp = Instances.byName(Process.GetCurrentProcess().ProcessName);
                     // The current process is left out so that -stopAll does not kill itself before
                     // it has gone through the list.
                     int pid1 = Process.GetCurrentProcess().Id;
@@ -121,7 +122,7 @@ namespace WinOSPerf {
                                         // this one. This keeps a reused PID that now belongs to
                                         // another program from being killed.
                                         if (p1 != null && !p1.HasExited &&
-                                            p1.ProcessName.Equals(Process.GetCurrentProcess().ProcessName)) {
+                                            Instances.isNamed(p1, Process.GetCurrentProcess().ProcessName)) {
                                             // same process name (Assume us)
                                             if (args[1].Equals("-stop")) {
                                                 // Kill the process

@@ -1,11 +1,17 @@
 // Stand-in for WMI (System.Management), a Windows host service that Mono does not implement: only
 // the members that the programs call. Event queries are served from Mono's
 // System.Diagnostics.EventLog (the store named by MONO_EVENTLOG_TYPE), as WMI's event log
-// provider serves Win32_NTLogEvent creation events.
+// provider serves Win32_NTLogEvent creation events. The instances of a class (SELECT * FROM Class)
+// are read afresh on every Get() from <folder>/<Class>.txt, the folder named by the environment
+// variable WMI_DATA, else wmi in the working directory: the first line holds the property names
+// separated by |, each further line one instance's values. A missing file throws, as WMI does
+// for an unknown class.
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Diagnostics;
+using System.IO;
+using System.Linq;
 using System.Text.RegularExpressions;
 
 namespace System.Management
@@ -57,9 +63,46 @@ namespace System.Management
     {
         public Dictionary<string, PropertyData> Properties { get; } = new Dictionary<string, PropertyData>(StringComparer.OrdinalIgnoreCase);
 
+        public object this[string propertyName]
+        {
+            get { return Properties[propertyName].Value; }
+        }
+
         internal void set(string name, object value)
         {
             Properties[name] = new PropertyData { Value = value };
+        }
+    }
+
+    public class ManagementObject : ManagementBaseObject
+    {
+    }
+
+    public class ManagementObjectSearcher
+    {
+        private string query;
+
+        public ManagementObjectSearcher(string query)
+        {
+            this.query = query;
+        }
+
+        public List<ManagementObject> Get()
+        {
+            string cls = Regex.Match(query, "\\bFROM\\s+(\\w+)", RegexOptions.IgnoreCase).Groups[1].Value;
+            string[] lines = File.ReadAllLines(Path.Combine(Environment.GetEnvironmentVariable("WMI_DATA") ?? "wmi", cls + ".txt"));
+            string[] names = lines[0].Split('|');
+            List<ManagementObject> instances = new List<ManagementObject>();
+
+            foreach (string line in lines.Skip(1).Where(l => l.Length > 0))
+            {
+                ManagementObject instance = new ManagementObject();
+                string[] values = line.Split('|');
+                for (int i = 0; i < names.Length && i < values.Length; i++)
+                    instance.set(names[i], values[i]);
+                instances.Add(instance);
+            }
+            return instances;
         }
     }
 
