@@ -80,10 +80,12 @@ namespace WinOSPerf {
                 return false;
             }
 
+            String perfClass = getPerfClassName();
+
             try {
-                using (StreamWriter sw = new StreamWriter(getPerfClassName() + ".perf")) {
+                using (StreamWriter sw = new StreamWriter(perfClass + ".perf")) {
                     foreach (Field f in m_fields.Where(f => f.m_isPerf)) {
-                        sw.WriteLine(f.m_perfName + "|" + getPerfClassName() + "_" + f.m_property + "|" + (f.m_isRate ? "COUNTER" : "GAUGE"));
+                        sw.WriteLine(f.m_perfName + "|" + perfClass + "_" + f.m_property + "|" + (f.m_isRate ? "COUNTER" : "GAUGE"));
                     }
                 }
 
@@ -104,6 +106,7 @@ namespace WinOSPerf {
             ArrayList values = new ArrayList();
             ArrayList objects = new ArrayList();
             ArrayList opts = new ArrayList();
+            String perfClass = getPerfClassName();
 
             foreach (String cls in m_fields.Select(f => f.m_class).Distinct()) {
                 DateTime now = DateTime.UtcNow;
@@ -140,7 +143,7 @@ namespace WinOSPerf {
                             opt = new Dictionary<string, string> { { "perf", f.m_perfName } };
                         }
 
-                        monitors.Add(getPerfClassName() + "_" + f.m_property);
+                        monitors.Add(perfClass + "_" + f.m_property);
                         values.Add(value);
                         objects.Add(instance);
                         opts.Add(opt);

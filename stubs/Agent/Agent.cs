@@ -39,12 +39,9 @@ namespace WinOSMPI
         {
             client.ReceiveTimeout = 200;
             MemoryStream text = new MemoryStream();
-            byte[] buffer = new byte[4096];
             try
             {
-                int n;
-                while ((n = client.GetStream().Read(buffer, 0, buffer.Length)) > 0)
-                    text.Write(buffer, 0, n);
+                client.GetStream().CopyTo(text);
             }
             catch (IOException)
             {
