@@ -70,10 +70,13 @@ public class WinOSPerfTests
         {
             File.WriteAllText(Path.Combine(s.Work, "a.props"), "");
             File.WriteAllText(Path.Combine(s.Work, "b.props"), "");
-            Process a = s.Start(Exe, "a.props 60 A");
+            // b's queue file holds the PID of a program that is not a collector: b starts anyway.
+            File.WriteAllText(Path.Combine(s.Work, "b.props.mq"), Process.GetCurrentProcess().Id + "\n");
+            Process a = s.Start(Exe, Path.Combine(s.Work, "a.props") + " 60 A");
             Process b = s.Start(Exe, "b.props 60 B");
             Assert.Equal("A=0", a.StandardOutput.ReadLine());
             Assert.Equal("B=0", b.StandardOutput.ReadLine());
+            Assert.Equal(b.Id, int.Parse(File.ReadAllText(Path.Combine(s.Work, "b.props.mq"))));
 
             s.Run(Exe, "-stopAll");
             Assert.True(a.WaitForExit(5000));

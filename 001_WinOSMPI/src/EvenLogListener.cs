@@ -308,9 +308,9 @@ namespace WinOSMPI
             {
                 try
                 {
-                    // mew is null if construction failed; the NullReferenceException is swallowed
-                    // along with the status 1 report.
-                    mew.Dispose();
+                    // mew is null if construction failed; status 1 is reported either way.
+                    if (mew != null)
+                        mew.Dispose();
                     BoomMon.sendMonitor(ell.policyName, (double)1, null, null);
                 }
                 catch
@@ -467,7 +467,7 @@ namespace WinOSMPI
                         msg = messageObj.ToString();
                         // Another instance's startup entry from this same source means a newer
                         // listener started, so this one stops.
-                        if (src == ELL && msg.Contains(LOG) && !msg.Contains("" + PID))
+                        if (src == ELL && msg.Contains(LOG) && !msg.Contains(LOG + PID + " "))
                         {
                            m_running = false;
                            return;

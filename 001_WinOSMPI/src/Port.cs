@@ -26,8 +26,8 @@ namespace WinOSMPI
                 }
                 else
                 {
-                   StreamReader st = new StreamReader("..\\conf\\agent.conf");
                    String line;
+                   using (StreamReader st = new StreamReader("..\\conf\\agent.conf"))
                    while ((line = st.ReadLine()) != null)
                    {
                        line = line.Trim();

@@ -89,7 +89,7 @@ namespace WinOSPerf {
             }
 
             // winOSPerf.mq (winOSmonitor queue) where PID is saved
-            String queueFile = ".\\" + p.propertyFile + ".mq";
+            String queueFile = Path.Combine(".", p.propertyFile + ".mq");
 
             if (args.Length > 1) {
                 try {
@@ -100,7 +100,7 @@ namespace WinOSPerf {
 
                     if (m_VERBOSE) { Console.WriteLine("Interval milliseconds: " + p.m_interval); }
 
-                    if (args.Length > 2) {
+                    if (args.Length > 2 && !args[2].Equals("--verbose", System.StringComparison.CurrentCultureIgnoreCase)) {
                         p.m_monitorName = args[2].Trim();
                         if (m_VERBOSE) { Console.WriteLine("Trigger policy: " + p.m_monitorName); }
                     }
@@ -169,7 +169,10 @@ namespace WinOSPerf {
                             Process p1 = Process.GetProcessById(pid);
                             if (m_VERBOSE) { Console.WriteLine("Checking PID: " + pid); }
 
-                            if (p1 != null && !p1.HasExited) {
+                            // A PID that another program now uses is not taken as a running
+                            // instance, as on the stop path.
+                            if (p1 != null && !p1.HasExited &&
+                                Instances.isNamed(p1, Process.GetCurrentProcess().ProcessName)) {
                                 // Signal MONITOR with "0"
                                 Console.WriteLine(p.m_monitorName + "=0");
 
@@ -428,6 +431,7 @@ namespace WinOSPerf {
 
                 StringBuilder m = new StringBuilder("\n# !!!Failed to access details for: ");
                 m.Append(counterName).Append(". Error: ").Append(e.Message.Replace("\n", "")).Append("\n");
+                Console.Write(m.ToString());
             }
         }
 
@@ -465,6 +469,8 @@ namespace WinOSPerf {
                     continue;
                 }
             }
+
+            rd.Close();
         }
 
         private static void processLine(WinOSPerf collector, String line, String[] arr) {
@@ -660,7 +666,7 @@ namespace WinOSPerf {
                                                               "Inactive Sessions", true);
 
             double tsInActiveSess = tsInActive.NextValue();
-            Console.Write("winOSMPI_WinTSActiveSessions=" + tsInActiveSess + "\n");
+            Console.Write("winOSMPI_WinTSInactiveSessions=" + tsInActiveSess + "\n");
 
             PerformanceCounter cpuCounter = new PerformanceCounter("Processor",
                                                               "% Processor Time", "_Total", true);
