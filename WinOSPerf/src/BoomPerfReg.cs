@@ -1,6 +1,7 @@
 using System;
+using WinOSMPI;
 
-namespace WinOSMPI
+namespace WinOSPerf
 {
 	/// <summary>
 	/// Registers a perf class with the local agent.
