@@ -233,8 +233,8 @@ namespace WinOSMPI
                 mew=new ManagementEventWatcher(scope,new EventQuery (evtQuery));
                 mew.Scope = scope;
                 mew.EventArrived +=new EventArrivedEventHandler (ell.OnEntryWritten);
-				mew.Stopped+=new StoppedEventHandler(ell.StoppedEventHandler);
-				mew.Disposed+=new EventHandler(ell.EventHandler);
+				mew.Stopped+=new StoppedEventHandler(ell.OnStopped);
+				mew.Disposed+=new EventHandler(ell.OnDisposed);
 
                 mew.Start();
 
@@ -253,7 +253,7 @@ namespace WinOSMPI
 
                 // Counts milliseconds waited for the own startup entry; after more than 30 s
                 // without it a critical alert is sent and the loop ends.
-                long waitTes = 0;
+                long waitedMs = 0;
                 while (ell.m_running)
                 {
                     Thread.Sleep(500);
@@ -261,9 +261,9 @@ namespace WinOSMPI
                     {
                         // Capped just past 30000 so the counter stops growing once the limit is
                         // reached.
-                        if (waitTes <= 30000)
-                           waitTes += 500;
-                        if (waitTes > 30000)
+                        if (waitedMs <= 30000)
+                           waitedMs += 500;
+                        if (waitedMs > 30000)
                         {
                             Dictionary<string, string> opt = new Dictionary<string, string>();
 
@@ -329,7 +329,7 @@ namespace WinOSMPI
         /// <summary>
         /// Any stop of the WMI watcher ends the main loop.
         /// </summary>
-        public void StoppedEventHandler(object sender, StoppedEventArgs e)
+        public void OnStopped(object sender, StoppedEventArgs e)
         {
             BoomIndi.sendMessage("Application", "NTLog", ELL, "warning",
              "boom eventLogListener received stop event",null
@@ -340,7 +340,7 @@ namespace WinOSMPI
         /// <summary>
         /// Disposal of the watcher also ends the main loop.
         /// </summary>
-        public void EventHandler(object sender, EventArgs e)
+        public void OnDisposed(object sender, EventArgs e)
         {
             BoomIndi.sendMessage("Application", "NTLog", ELL, "warning",
              "boom eventLogListener received dispose event",null
@@ -358,10 +358,10 @@ namespace WinOSMPI
 
             try
             {
-                PropertyData NewObject = e.NewEvent.Properties["TargetInstance"];
-                if (NewObject != null)
+                PropertyData targetInstance = e.NewEvent.Properties["TargetInstance"];
+                if (targetInstance != null)
                 {
-                    ManagementBaseObject newObj = NewObject.Value as ManagementBaseObject;
+                    ManagementBaseObject newObj = targetInstance.Value as ManagementBaseObject;
                     Object messageObj = newObj.Properties["Message"].Value;
         
                     if (messageObj == null)
