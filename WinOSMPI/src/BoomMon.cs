@@ -12,7 +12,7 @@ namespace WinOSMPI
 	/// </summary>
 	class BoomMon
 	{
-        public static String SEP = (char)0x1d + "" + (char)0x1e + (char)0x1f;
+        public static String SEP = BoomIndi.SEP;
         public static String hostname = null;
 
         /// <summary>
@@ -196,8 +196,7 @@ namespace WinOSMPI
 
             // Drops the final three-character SEP; e.g. "cpu=0"+SEP becomes "cpu=0". With a null
             // monitor and no obj or opts the builder is empty and Substring throws.
-            String result = sb.ToString().Substring(0, sb.Length - 3);
-            return result;
+            return sb.ToString().Substring(0, sb.Length - SEP.Length);
         }
 	}
 }

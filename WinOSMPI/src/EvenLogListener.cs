@@ -63,7 +63,7 @@ namespace WinOSMPI
 
                         try
                         {
-                            EventLog.WriteEntry(ell.ELL, LOG + id + ". Stopping all instances...", EventLogEntryType.Information, 0, (short)0, null);
+                            EventLog.WriteEntry(ell.ELL, LOG + id + ". Stopping all instances...", EventLogEntryType.Information, 0, 0, null);
                         }
                         catch (Exception e)
                         {
@@ -126,7 +126,7 @@ namespace WinOSMPI
                                 // instead of starting a second listener.
                                 if (process != null && process.Id != me && !process.HasExited)
                                 {
-                                    BoomMon.sendMonitor(ell.policyName, (double)0, null, null);
+                                    BoomMon.sendMonitor(ell.policyName, 0, null, null);
                                     return;
                                 }
                             }
@@ -244,8 +244,8 @@ namespace WinOSMPI
                     // delivers events, and older instances stop on seeing it.
                     EventLog.WriteEntry(ell.ELL,
                         LOG + ell.PID + " PNAME:(" + ell.ELL + ")",
-                                        EventLogEntryType.Information, 0, (short)0, null);
-                    BoomMon.sendMonitor(ell.policyName, (double)0, null, null);
+                                        EventLogEntryType.Information, 0, 0, null);
+                    BoomMon.sendMonitor(ell.policyName, 0, null, null);
                 }
                 catch (Exception e)
                 {
@@ -291,7 +291,7 @@ namespace WinOSMPI
                     EventLog.WriteEntry(ell.ELL,
                                      "boom eventLogListener failed and stopped. PID: " +
                                      ell.PID + " PNAME:(" + ell.ELL + ")\n" + ex.Message,
-                                    EventLogEntryType.Warning, 0, (short)0, null);
+                                    EventLogEntryType.Warning, 0, 0, null);
                 }
                 catch (Exception e)
                 {
@@ -311,7 +311,7 @@ namespace WinOSMPI
                     // mew is null if construction failed; status 1 is reported either way.
                     if (mew != null)
                         mew.Dispose();
-                    BoomMon.sendMonitor(ell.policyName, (double)1, null, null);
+                    BoomMon.sendMonitor(ell.policyName, 1, null, null);
                 }
                 catch
                 {
@@ -322,7 +322,7 @@ namespace WinOSMPI
                 if (!error)
                     EventLog.WriteEntry(ell.ELL,
                                 "boom eventLogListener stopped. PID: " + ell.PID + " PNAME:(" + ell.ELL + ")",
-                                EventLogEntryType.Information, 0, (short)0, null);
+                                EventLogEntryType.Information, 0, 0, null);
             }
         }
 
@@ -501,7 +501,7 @@ namespace WinOSMPI
 
                         if (policyName != null)
                         {
-                            opt.Add("POLICY_NAME", policyName); ;
+                            opt.Add("POLICY_NAME", policyName);
                         }
 
                         // The log file becomes the group and the event source the object, so the
@@ -517,7 +517,7 @@ namespace WinOSMPI
                 EventLog.WriteEntry(ELL,
                                     "boom eventLogListener failed and stopped. PID: " +
                                     PID + "\n" + ex.Message,
-                                    EventLogEntryType.Information, 0, (short)0, null);
+                                    EventLogEntryType.Information, 0, 0, null);
             }
 
            

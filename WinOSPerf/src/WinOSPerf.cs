@@ -402,8 +402,7 @@ namespace WinOSPerf {
                     }
                 }
 
-                String type = "raw";
-                type = co.CounterType.ToString().ToLower();
+                String type = co.CounterType.ToString().ToLower();
 
                 // Any CounterType name that contains "counter" is marked ?COUNTER, meaning it is
                 // likely a rate. The rest are listed as GAUGE.
@@ -712,8 +711,8 @@ namespace WinOSPerf {
 
             // Bytes per second are converted to KB per second and rounded to 3 decimals. For
             // example 2048 B/s becomes 2.
-            double fileRKsec = Math.Round((double)(readCounter.NextValue() / KB), 3);
-            double fileWKsec = Math.Round((double)(writeCounter.NextValue() / KB), 3);
+            double fileRKsec = Math.Round(readCounter.NextValue() / KB, 3);
+            double fileWKsec = Math.Round(writeCounter.NextValue() / KB, 3);
             Console.Write("winOSMPI_FileReadPersecKB=" + fileRKsec + "\n");
             Console.Write("winOSMPI_FileWritePersecKB=" + fileWKsec + "\n");
 
